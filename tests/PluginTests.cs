@@ -165,6 +165,24 @@ namespace NecroArtiTests
             Assert.All(dynamicBones, dynamicBone => Assert.False(dynamicBone));
         }
 
+        [Fact]
+        public void ChangingSkinOnOneModelLeavesTheOther()
+        {
+            GameObject other = ExampleGame.BuildMageBody().GetComponent<ModelLocator>().modelTransform.gameObject;
+            Transform[] otherBones = other.GetBaseSkinRenderers()[0].bones;
+            Skin(1).Apply(game.model);
+            Skin(1).Apply(other);
+            Transform[] otherWorn = other.GetBaseSkinRenderers()[0].bones;
+
+            Skin(0).Apply(game.model);
+
+            Assert.All(accessoryBones, name => Assert.Equal(0, Bone(name).childCount));
+            Assert.All(accessoryBones, name => Assert.True(other.transform.FindChildInTree(name).GetChild(0).GetComponent<DynamicBone>()));
+            Assert.Equal(otherWorn, other.GetBaseSkinRenderers()[0].bones);
+            other.GetComponent<ModelSkinController>().skins[0].Apply(other);
+            Assert.Equal(otherBones, other.GetBaseSkinRenderers()[0].bones);
+        }
+
         private SkinDef Skin(int index)
         {
             return game.model.GetComponent<ModelSkinController>().skins[index];
