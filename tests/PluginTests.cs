@@ -134,6 +134,10 @@ namespace NecroArtiTests
             CharacterModel.RendererInfo rendererInfo = Assert.Single(characterModel.baseRendererInfos.Skip(rendererInfoCount));
             Assert.Same(Bone("head").GetChild(0).FindChildInTree("VielMesh"), rendererInfo.renderer.transform);
             Assert.Equal("veil", rendererInfo.defaultMaterial.name);
+
+            Skin(0).Apply(game.model);
+
+            Assert.Equal(rendererInfoCount, characterModel.baseRendererInfos.Length);
         }
 
         [Fact]
